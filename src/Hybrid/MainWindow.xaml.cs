@@ -435,8 +435,9 @@ namespace Hybrid
                         FlashUpdate.CDC_Port.Write(msg_tx, 0, 10);
                         FlashUpdate.CDC_Port.ReadTimeout = 1000;
                         // Read waits at most 1000 ms. On timeout it throws TimeoutException, which
-                        // the outer catch reports as "Read SN failed!".
-                        FlashUpdate.CDC_Port.Read(msg_tx, 0, 12);
+                        // the outer catch reports as "Read SN failed!". The reply holds the SN at
+                        // bytes 8 to 19, as the write frame does, so 20 bytes are read.
+                        FlashUpdate.CDC_Port.Read(msg_tx, 0, 20);
                         // The SN arrives with each byte pair swapped, so swapping back restores
                         // text order. For example, 42 41 becomes 41 42, "AB".
                         SwapBytes(msg_tx, 8, 12);
