@@ -49,9 +49,6 @@ namespace R2API.Utils
     {
         public R2APISubmoduleDependency(params string[] submodules)
         {
-            Submodules = submodules;
         }
-
-        public string[] Submodules { get; }
     }
 }

@@ -98,26 +98,19 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
     public class Transform : Component
     {
         internal List<Transform> children = new List<Transform>();
-        private Transform parent;
 
         public Vector3 localScale = new Vector3(1, 1, 1);
         public Vector3 localPosition;
 
-        public void SetParent(Transform newParent)
+        public void SetParent(Transform parent)
         {
-            parent?.children.Remove(this);
-            parent = newParent;
             parent.children.Add(this);
         }
 
