@@ -882,19 +882,28 @@ namespace stream.flashupdate
 			// Elapsed runs on a thread-pool thread, so every window update below goes through
 			// Dispatcher.Invoke. A state may set is_loop to keep this pass running without waiting
 			// for ticks.
-			if(update_type == "Lcd"){
+            try
+            {
+    			if(update_type == "Lcd"){
 				
-                do {
-				    timer_cnt++;
-                    Flash_update_function1();
+                    do {
+    				    timer_cnt++;
+                        Flash_update_function1();
+                    }
+                    while(is_loop);
+    			}
+    			else {
+                    do {
+                            timer_cnt++;
+                            Flash_update_function();
+                    }while (is_loop);
                 }
-                while(is_loop);
-			}
-			else {
-                do {
-                        timer_cnt++;
-                        Flash_update_function();
-                }while (is_loop);
+            }
+            catch (Exception ex)
+            {
+                // The timer drops what its handler throws, so the message is put in the log here.
+                ex_msg = ex.Message;
+                this.Dispatcher.Invoke(DispatcherPriority.Normal, new TimerDispatcherDelegate(Display_port_info));
             }
         }
 
