@@ -436,8 +436,10 @@ namespace Hybrid
                         FlashUpdate.CDC_Port.ReadTimeout = 1000;
                         // Read waits at most 1000 ms. On timeout it throws TimeoutException, which
                         // the outer catch reports as "Read SN failed!". The reply holds the SN at
-                        // bytes 8 to 19, as the write frame does, so 20 bytes are read.
-                        FlashUpdate.CDC_Port.Read(msg_tx, 0, 20);
+                        // bytes 8 to 19, as the write frame does, so reads go on until 20 bytes
+                        // are in.
+                        int sn_read = 0;
+                        while (sn_read < 20) sn_read += FlashUpdate.CDC_Port.Read(msg_tx, sn_read, 20 - sn_read);
                         // The SN arrives with each byte pair swapped, so swapping back restores
                         // text order. For example, 42 41 becomes 41 42, "AB".
                         SwapBytes(msg_tx, 8, 12);

@@ -73,6 +73,8 @@ namespace Hybrid
         #endregion UpGradeApp Msg ID
         private static UpgradeVar upgradeVar;
         private System.Timers.Timer FlashUpdateTimer = null;
+        // Held for one timer pass, so a tick that comes while a pass still runs is skipped.
+        private readonly object timer_lock = new object();
         public SerialPort port_485 = null;
         public bool is_recv_data = false;
         private uint TIME_OUT = 126;
@@ -129,7 +131,12 @@ namespace Hybrid
         //打开串口
         public void Open_Serial_Port(string port_name)
         {
-
+            // An earlier port that is still open holds the COM port, so it is closed first.
+            if (port_485 != null && port_485.IsOpen)
+            {
+                port_485.Close();
+                port_485.Dispose();
+            }
             port_485 = new SerialPort
             {
                 BaudRate = 9600,
@@ -141,11 +148,6 @@ namespace Hybrid
             // A port name not listed by the system throws instead of opening.
             if (SerialPort.GetPortNames().Contains(port_name))
             {
-                if (port_485 != null && port_485.IsOpen)
-                {
-                    port_485.Close();
-                    port_485.Dispose();
-                }
                 // Open throws if the port is busy; that exception goes to the caller, since only
                 // the second Open is inside the try.
                 port_485.Open();
@@ -435,13 +437,6 @@ namespace Hybrid
         //send file data
         public Result program_flash_image()
         {
-            // Uses unsigned arithmetic: it must run before the offset advances below, and it
-            // relies on the offset never passing file_data_len, otherwise the difference would
-            // wrap to a huge value.
-            if ((upgradeVar.file_data_len - upgradeVar.file_data_offset) <= upgradeVar.Get_FrameLen())
-            {
-                upgradeVar.is_last_frame = true;
-            }
             // The address and offset advance only after the previous frame was acknowledged, so a
             // resend after a timeout repeats the same address and data.
             if (upgradeVar.is_next_addr)
@@ -459,6 +454,13 @@ namespace Hybrid
                 {
                     upgradeVar.flash_program_addr += upgradeVar.Get_FrameLen();
                 }
+            }
+            // Uses unsigned arithmetic: it runs after the offset advances above, so it tests the
+            // frame about to be sent, and it relies on the offset never passing file_data_len,
+            // otherwise the difference would wrap to a huge value.
+            if ((upgradeVar.file_data_len - upgradeVar.file_data_offset) <= upgradeVar.Get_FrameLen())
+            {
+                upgradeVar.is_last_frame = true;
             }
             if (upgradeVar.need_post_data)
             {
@@ -671,6 +673,7 @@ namespace Hybrid
 
             //Upgrade parameter init 
             UpgradeInit(flash_upgrade_type);
+            if (FlashUpdateTimer != null) FlashUpdateTimer.Dispose();
             FlashUpdateTimer = new System.Timers.Timer();
             FlashUpdateTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
             // The timer fires on thread-pool threads; every step method and the UI updates through
@@ -698,7 +701,9 @@ namespace Hybrid
 
         private void OnTimedEvent(object sender, EventArgs e)
         {
-            Upgrade_Process();
+            if (!System.Threading.Monitor.TryEnter(timer_lock)) return;
+            try { Upgrade_Process(); }
+            finally { System.Threading.Monitor.Exit(timer_lock); }
         }
         //clear msg 
         private void Clear_Msg()
@@ -813,6 +818,8 @@ namespace Hybrid
                 case Received_MsgID_Mismatch: str = "The inverter received the next frame that was not expected"; break;
                 case FlashVerifyError: str = "An inverter verification error occurred. Procedure"; break;
                 case FlashUnlockError: str = "The flash unlock of the inverter is incorrect. Procedure"; break;
+                case CRC_Error: str = "The inverter received a frame with a wrong CRC"; break;
+                case FatalErrorResendImage: str = "The inverter reported a fatal error, resend the image"; break;
                 case FlashEraseError: str = "The flash erase error of the inverter. Procedure"; break;
                 case FLashProgramError: str = "The flash programming of the inverter is incorrect. Procedure"; break;
                 default: break;

@@ -96,6 +96,7 @@ namespace stream
             MyShell1.AddScript(StrCmd);
             MyShell1.Invoke();
             MyShell1.Stop();
+            MyShell1.Dispose();
 
             if (file_type == ".axf")
             {
@@ -196,6 +197,7 @@ namespace stream
                     //something failed
                     throw MyShell2.Streams.Error[0].Exception;
                 }
+                MyShell2.Dispose();
 
                 // Scans the objdump output for the first line that contains SectionName.
                 FileStream fs = new FileStream(ElfGetSectionSizeFilePath, FileMode.Open);
@@ -210,6 +212,7 @@ namespace stream
                         break;
                     }
                 }
+                fs.Close();
 
                 // In objdump -h output the columns are Idx, Name, Size, VMA and so on, so field 2
                 // is the section size in hex.
@@ -218,7 +221,6 @@ namespace stream
                 // Appends the RW_IRAM1 address as section size plus flash start. For example,
                 // 0x2F000 + 0x8040000 gives "0x806f000".
                 Elf2BinCmd = Elf2BinCmd + "0x" + (ElfGetSectionSize + MemoryOffsetOfBin).ToString("x");
-                fs.Close();
             }
             MyShell1.AddScript(Elf2BinCmd);
             MyShell1.AddScript(Elf2HexCmd);
@@ -240,6 +242,7 @@ namespace stream
                 throw new System.Exception(strErrInfo);
             }
             MyShell1.Stop();
+            MyShell1.Dispose();
         }
         /// <summary>
         /// Checks that the base address found in the hex file matches the fixed start address for
@@ -325,6 +328,7 @@ namespace stream
             }
             else
             {
+                fs.Close();
                 throw new System.Exception("the Hex file, which is generate from elf file, is a wrong format");
             }
         }
@@ -382,6 +386,7 @@ namespace stream
 
             if (BinCount > MaxBinByteCount)
             {
+                fs.Close();
                 throw new System.Exception("Target File too large!");
             }
             BinBase = new byte[BinCount];
@@ -435,10 +440,13 @@ namespace stream
             BinCount = (UInt32)(fil_len);
             if (BinCount > MaxBinByteCount)
             {
+                fs.Close();
                 throw new System.Exception("Target File too large!");
             }
             BinBase = new byte[BinCount];
             br.Read(BinBase, 0, (int)BinCount);
+            fs.Close();
+            br.Close();
 
             //get verificaiton information
             Array.Copy(BinBase, BinCount - image_header_length, image_verify_buffer, 0, image_header_length );
@@ -457,15 +465,13 @@ namespace stream
             {
                 // The start address in the first four trailer bytes is read little-endian.
                 UInt32 tmp_address = (UInt32)(((int)image_verify_buffer[0] | (int)image_verify_buffer[1] << 8 | (int)image_verify_buffer[2] << 16 | (int)image_verify_buffer[3] << 24));
-                // A battery image whose trailer starts at the DSP or ARM base address is rejected
-                // as a probable wrong file.
-                if ((UInt32)(0x80000) == tmp_address||(UInt32)(0x8040000) == tmp_address)
+                // A battery image whose trailer starts at a DSP or ARM start address is rejected
+                // as a probable wrong file. A DSP application starts at 0x84000.
+                if ((UInt32)(0x80000) == tmp_address||(UInt32)(0x84000) == tmp_address||(UInt32)(0x8040000) == tmp_address)
                 {
                     throw new System.Exception("Suspected burning ARM or DSP files");
                 }
             }
-                fs.Close();
-            br.Close();
         }
         /// <summary>
         /// image_verify_of_flash_addr is the offset inside the image where the trailer's own flash

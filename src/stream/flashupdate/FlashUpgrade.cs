@@ -90,6 +90,7 @@ namespace stream.flashupdate
         private UInt32 FlashImageVerifyErrorCnt = 0;
 
         private System.Timers.Timer FlashUpdateTimer = null;
+        private readonly object timer_lock = new object();
 
         string update_type;
 
@@ -458,12 +459,14 @@ namespace stream.flashupdate
                 // A name containing "_" is treated as an image and must be exactly 153600 bytes. A
                 // name without one is a font file of any size.
                 if (lenth != 153600) {
+                    fstreeam.Close();
                     MessageBox_ErrorHint("图片文件？转成bin正确？");
                     return -1;
                 }
             }
             dateArray = new byte[lenth];
             fstreeam.Read(dateArray, 0, (int)lenth);
+            fstreeam.Close();
 
             Lcd_TX_msg1[0] = 0x06;
             int file_id = get_id(ElfFile.File_Name);
@@ -768,14 +771,6 @@ namespace stream.flashupdate
                     msg_tx[i] = TargetFileByteBase[TargetFileByteOffsetNowCopy];
                     TargetFileByteOffsetNowCopy++;
                 }
-                //更新地址和偏移
-                if (SendDataFlag == SendDataFlagEnable)
-                {
-                    // The advance comes after the copy, so the packet carries the chunk at the old
-                    // offset and TargetFileByteOffsetNow then points one chunk past it. The
-                    // end-of-file test and the progress bar both use this advanced value.
-                    TargetFileByteOffsetNow += 48;
-                }
             }
         }
 
@@ -807,6 +802,7 @@ namespace stream.flashupdate
 
             FlashUpdateStatus = START_FLASH_UPDATE;
 
+            if (FlashUpdateTimer != null) FlashUpdateTimer.Dispose();
             FlashUpdateTimer = new System.Timers.Timer();
             FlashUpdateTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
             FlashUpdateTimer.Interval = 1;                              //对ARM的10ms间隔进行校正
@@ -847,7 +843,7 @@ namespace stream.flashupdate
             // content, and nothing frames the messages beyond this two-byte check.
             if (msg_rx[0] == FlashUpdateWindow.ARM_FU_APPLICATION)
             {
-                if (msg_rx[1] == FlashVerifyError || msg_rx[1] == FlashUnlockError || msg_rx[1] == FlashEraseError || msg_rx[1] == FLashProgramError || msg_rx[1] == Received_MsgID_Mismatch )
+                if (msg_rx[1] == FlashVerifyError || msg_rx[1] == FlashUnlockError || msg_rx[1] == FlashEraseError || msg_rx[1] == FLashProgramError || msg_rx[1] == Received_MsgID_Mismatch || msg_rx[1] == CRC_Error)
                 {
                     Convert_byte_to_u32(msg_rx, msg_rx_u32, MSG_LEN);
                     // The 14 placeholders take words 1 to 14, which are bytes 4 to 59. IAP_Target
@@ -881,7 +877,8 @@ namespace stream.flashupdate
         {
 			// Elapsed runs on a thread-pool thread, so every window update below goes through
 			// Dispatcher.Invoke. A state may set is_loop to keep this pass running without waiting
-			// for ticks.
+			// for ticks. A tick that comes while a pass still runs is skipped.
+            if (!Monitor.TryEnter(timer_lock)) return;
             try
             {
     			if(update_type == "Lcd"){
@@ -904,6 +901,10 @@ namespace stream.flashupdate
                 // The timer drops what its handler throws, so the message is put in the log here.
                 ex_msg = ex.Message;
                 this.Dispatcher.Invoke(DispatcherPriority.Normal, new TimerDispatcherDelegate(Display_port_info));
+            }
+            finally
+            {
+                Monitor.Exit(timer_lock);
             }
         }
 
@@ -999,8 +1000,7 @@ namespace stream.flashupdate
                     CDC_Port.Write(msg_tx, 0, MSG_LEN);
                     FlashUpdateStatus = WAIT_DATA_WRITE_COMPLETE_FROM_ARM;
 
-                    // Cleared after every data send, so the next packing advances the offset only
-                    // if an acknowledgement sets the flag again.
+                    // Cleared after every data send. Only an acknowledgement sets the flag again.
                     SendDataFlag = SendDataFlagDisable;
                     break;
                 case WAIT_DATA_WRITE_COMPLETE_FROM_ARM:
@@ -1011,11 +1011,14 @@ namespace stream.flashupdate
                         SendDataTimerOutCNT = 0;
                         FramTimerOutCNT = 0;
                         Clear_RX_Msg();
+                        //更新地址和偏移
+                        // The offset moves one chunk only here, after the device acknowledges a
+                        // write, so a resend after a timeout repeats the same chunk and address
+                        // instead of skipping ahead. The end-of-file test and the progress bar
+                        // both use this advanced value.
+                        TargetFileByteOffsetNow += 48;
                         if (TargetFileByteCount > TargetFileByteOffsetNow)
                         {
-                            // The flag is set only here, after the device acknowledges a write. A
-                            // resend after a timeout is packed with the flag clear, so it repeats
-                            // the same chunk and address instead of skipping ahead.
                             SendDataFlag = SendDataFlagEnable;
                             FlashUpdateStatus = SEND_FLASHUPDATE_DATA;
                         }
@@ -1148,12 +1151,11 @@ namespace stream.flashupdate
                 {
                     FramTimerOutCNT = 0;
                     is_loop = false;
-                    FlashUpdateTimer.Enabled = false;
+                    FlashUpdateTimer.Enabled = true;
                     TargetFileByteOffsetNow = ElfFile.BinBaseSendFromOffset;
                     FlashUpdateStatus = START_FLASH_UPDATE;
-                    // This leaves the state at START with the timer stopped, so the image is sent
-                    // again only once the timer is enabled again. The throw also ends the do/while
-                    // in OnTimedEvent.
+                    // As on a verify error, the timer paces a fresh start from the first chunk.
+                    // The throw ends the do/while in OnTimedEvent.
                     throw new Exception("Error: Flash_update_timer_out, Resend Image Now!  ");
                 }
             }
@@ -1324,18 +1326,26 @@ namespace stream.flashupdate
                 int len_fsb = (int)fsb.Length;
 
                 if (len_fsb > tb) 
+                {
+                    fsb.Close();
                     throw new Exception("BootLoader File too large!");
+                }
                 byte[] boot = new byte[len_fsb];
                 brb.Read(boot, 0, (int)fsb.Length);
+                fsb.Close();
 
                 FileStream fsa = new System.IO.FileStream(@".\bin\hybrid_app.bin", System.IO.FileMode.Open);
                 BinaryReader bra = new BinaryReader(fsa);
                 int len_fsa = (int)fsa.Length;
                 if (len_fsa > ta)
+                {
+                    fsa.Close();
                     throw new Exception("Hybrid App File too large!");
+                }
              
                 byte[] app = new byte[len_fsa];
                 bra.Read(app, 0,len_fsa);
+                fsa.Close();
 
                 // The output size is the app offset plus the app length. A 20000-byte boot and a
                 // 100000-byte app give 153248 bytes.
@@ -1359,8 +1369,6 @@ namespace stream.flashupdate
                 {
                     fsc.Write(cat[i]);
                 }
-                fsb.Close();
-                fsa.Close();
                 fsc.Close();
                 FlashUpdateWindow.catFileResult.Text = "Done!  " + DateTime.Now.ToString();
             }
