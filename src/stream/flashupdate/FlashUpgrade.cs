@@ -82,9 +82,6 @@ namespace stream.flashupdate
         public string ex_msg;
 
         private UInt32 SendDataTimerOutCount = 0;
-        private const byte SendDataFlagEnable = 1;
-        private const byte SendDataFlagDisable = 0;
-        private UInt32 SendDataFlag = 0;
 
         private UInt32 FramTimerOutCNT = 0;
         private UInt32 FlashImageVerifyErrorCnt = 0;
@@ -999,9 +996,6 @@ namespace stream.flashupdate
                     Msg_Packed(FlashUpdateWindow.ARM_FU_APPLICATION, SendFlashUpdateData);
                     CDC_Port.Write(msg_tx, 0, MSG_LEN);
                     FlashUpdateStatus = WAIT_DATA_WRITE_COMPLETE_FROM_ARM;
-
-                    // Cleared after every data send. Only an acknowledgement sets the flag again.
-                    SendDataFlag = SendDataFlagDisable;
                     break;
                 case WAIT_DATA_WRITE_COMPLETE_FROM_ARM:
                     Com_Port_Try_Read();
@@ -1019,7 +1013,6 @@ namespace stream.flashupdate
                         TargetFileByteOffsetNow += 48;
                         if (TargetFileByteCount > TargetFileByteOffsetNow)
                         {
-                            SendDataFlag = SendDataFlagEnable;
                             FlashUpdateStatus = SEND_FLASHUPDATE_DATA;
                         }
                         else
