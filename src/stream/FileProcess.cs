@@ -201,11 +201,11 @@ namespace stream
 
                 // Scans the objdump output for the first line that contains SectionName.
                 FileStream fs = new FileStream(ElfGetSectionSizeFilePath, FileMode.Open);
-                StreamReader z = new StreamReader(fs);                
+                StreamReader reader = new StreamReader(fs);                
                 string ER_IROM1_line;
                 while (true)
                 {
-                     ER_IROM1_line = z.ReadLine();
+                     ER_IROM1_line = reader.ReadLine();
                     if (ER_IROM1_line == null) break;
                     if (ER_IROM1_line.IndexOf(SectionName) > -1)
                     {
@@ -216,8 +216,8 @@ namespace stream
 
                 // In objdump -h output the columns are Idx, Name, Size, VMA and so on, so field 2
                 // is the section size in hex.
-                string[] temp = ER_IROM1_line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                ElfGetSectionSize = UInt32.Parse(temp[2], System.Globalization.NumberStyles.HexNumber);
+                string[] fields = ER_IROM1_line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                ElfGetSectionSize = UInt32.Parse(fields[2], System.Globalization.NumberStyles.HexNumber);
                 // Appends the RW_IRAM1 address as section size plus flash start. For example,
                 // 0x2F000 + 0x8040000 gives "0x806f000".
                 Elf2BinCmd = Elf2BinCmd + "0x" + (ElfGetSectionSize + MemoryOffsetOfBin).ToString("x");
@@ -464,10 +464,10 @@ namespace stream
             else if(FlashUpdateType== BAT_String)
             {
                 // The start address in the first four trailer bytes is read little-endian.
-                UInt32 tmp_address = (UInt32)(((int)image_verify_buffer[0] | (int)image_verify_buffer[1] << 8 | (int)image_verify_buffer[2] << 16 | (int)image_verify_buffer[3] << 24));
+                UInt32 tmp_address = (UInt32)(image_verify_buffer[0] | image_verify_buffer[1] << 8 | image_verify_buffer[2] << 16 | image_verify_buffer[3] << 24);
                 // A battery image whose trailer starts at a DSP or ARM start address is rejected
                 // as a probable wrong file. A DSP application starts at 0x84000.
-                if ((UInt32)(0x80000) == tmp_address||(UInt32)(0x84000) == tmp_address||(UInt32)(0x8040000) == tmp_address)
+                if (0x80000 == tmp_address||0x84000 == tmp_address||0x8040000 == tmp_address)
                 {
                     throw new System.Exception("Suspected burning ARM or DSP files");
                 }
@@ -490,7 +490,7 @@ namespace stream
             UInt32 sum = 0;           
             // The sum wraps modulo 2^32. The loop needs the length to be 4-aligned, which Parse
             // guarantees.
-            for (var i = (UInt32)image_verify_calc_offset; i < BinCount-image_header_length; i += 4)
+            for (var i = image_verify_calc_offset; i < BinCount-image_header_length; i += 4)
             {
                 UInt32 buf = BitConverter.ToUInt32(BinBase, (int)i);
                 sum += buf;
@@ -542,11 +542,11 @@ namespace stream
                 {
                     // For ARM the trailer's flash address is stored at image offset 1024 (0x400),
                     // and compare_ARM_verify_info reads it back from the same place.
-                    Image_verify_calc(1024, 0, MemoryOffsetOfBin + BinCount - (UInt32)image_header_length, MemoryOffsetOfBin, BinCount - (UInt32)image_header_length);
+                    Image_verify_calc(1024, 0, MemoryOffsetOfBin + BinCount - image_header_length, MemoryOffsetOfBin, BinCount - image_header_length);
                 }
                 else if (FlashUpdateType == bootloader_string)
                 {
-                    Image_verify_calc(1024, 0, MemoryOffsetOfBin + BinCount - (UInt32)image_header_length, MemoryOffsetOfBin, BinCount - (UInt32)image_header_length);
+                    Image_verify_calc(1024, 0, MemoryOffsetOfBin + BinCount - image_header_length, MemoryOffsetOfBin, BinCount - image_header_length);
                 }
             }
             else if (ElfFileType == "ti-c2000")
@@ -558,17 +558,17 @@ namespace stream
                     // from the length.
                     BinBaseSendFromOffset = 0x8000;
                     Image_verify_calc(0x8000, BinBaseSendFromOffset, 
-                        (MemoryOffsetOfBin + (BinCount - (UInt32)image_header_length) / 2),// APP start address
-                        (UInt32)(MemoryOffsetOfBin + BinBaseSendFromOffset / 2),  //IMAGE OFFSET address
-                        (UInt32)((BinCount - (UInt32)image_header_length) / 2 - 0x4000)); //SPI FLASH LENGTH
+                        (MemoryOffsetOfBin + (BinCount - image_header_length) / 2),// APP start address
+                        MemoryOffsetOfBin + BinBaseSendFromOffset / 2,  //IMAGE OFFSET address
+                        (BinCount - image_header_length) / 2 - 0x4000); //SPI FLASH LENGTH
                 }
                 else if (FlashUpdateType == bootloader_string)
                 {
                     BinBaseSendFromOffset = 0;
                     // The bootloader image is sent whole from offset 0, with its length given in
                     // words.
-                    Image_verify_calc(0x8000, 0, (MemoryOffsetOfBin + (BinCount - (UInt32)image_header_length)/2), 
-                        MemoryOffsetOfBin, (UInt32)((BinCount - (UInt32)image_header_length) / 2)); 
+                    Image_verify_calc(0x8000, 0, (MemoryOffsetOfBin + (BinCount - image_header_length)/2), 
+                        MemoryOffsetOfBin, (BinCount - image_header_length) / 2); 
                 }
             }
         }
@@ -580,34 +580,34 @@ namespace stream
         private bool compare_ARM_verify_info()
         {            
             //get verificaiton info should be writed to flash address
-            UInt32 flash_addr_verify_start_addr = (UInt32)(((int)BinBase[0x400] | (int)BinBase[0x401] << 8 | (int)BinBase[0x402] << 16 | (int)BinBase[0x403] << 24));
+            UInt32 flash_addr_verify_start_addr = (UInt32)(BinBase[0x400] | BinBase[0x401] << 8 | BinBase[0x402] << 16 | BinBase[0x403] << 24);
             // This is the expected flash address of the trailer, meaning the start of flash plus
             // the length without the trailer.
-            UInt32 correct_val = (UInt32)(MemoryOffsetOfBin + BinCount - image_header_length);
+            UInt32 correct_val = MemoryOffsetOfBin + BinCount - image_header_length;
             if (flash_addr_verify_start_addr != correct_val)
             {
                 throw new System.Exception("The address of the verification information is incorrect. Check the upgrade file");
             }
             //check first 4bytes should be bin file start address
-            UInt32 flash_start_addr = (UInt32)(((int)image_verify_buffer[0] | (int)image_verify_buffer[1] << 8 | (int)image_verify_buffer[2] << 16 | (int)image_verify_buffer[3] << 24));
+            UInt32 flash_start_addr = (UInt32)(image_verify_buffer[0] | image_verify_buffer[1] << 8 | image_verify_buffer[2] << 16 | image_verify_buffer[3] << 24);
             if (flash_start_addr != MemoryOffsetOfBin)
             {
                 throw new System.Exception("Flash burning start address verification failed, check the bin file");
             }
             //check 4 to 7 bytes  is downgrade file length.
-            UInt32 success_len = (UInt32)(((int)image_verify_buffer[4] | (int)image_verify_buffer[5] << 8 | (int)image_verify_buffer[6] << 16 | (int)image_verify_buffer[7] << 24));
+            UInt32 success_len = (UInt32)(image_verify_buffer[4] | image_verify_buffer[5] << 8 | image_verify_buffer[6] << 16 | image_verify_buffer[7] << 24);
             if (success_len != BinCount - image_header_length)
             {
                 throw new System.Exception("File length verification failed, check the bin file");
             }
             //check 8 to 11 bytes is fixed bytes.
-            UInt32 system_magic = (UInt32)(((int)image_verify_buffer[8] | (int)image_verify_buffer[9] << 8 | (int)image_verify_buffer[10] << 16 | (int)image_verify_buffer[11] << 24));
-            if ((UInt32)0xD00DFEED!= system_magic)
+            UInt32 system_magic = (UInt32)(image_verify_buffer[8] | image_verify_buffer[9] << 8 | image_verify_buffer[10] << 16 | image_verify_buffer[11] << 24);
+            if (0xD00DFEED!= system_magic)
             {
                 throw new System.Exception("Error checking fixed bytes, please check the upgrade file");
             }
             //check 16 to 19bytes is the bin file verification bytes.
-            UInt32 success_verify = (UInt32)(((int)image_verify_buffer[0x10] | (int)image_verify_buffer[0x11] << 8 | (int)image_verify_buffer[0x12] << 16 | (int)image_verify_buffer[0x13] << 24));
+            UInt32 success_verify = (UInt32)(image_verify_buffer[0x10] | image_verify_buffer[0x11] << 8 | image_verify_buffer[0x12] << 16 | image_verify_buffer[0x13] << 24);
             UInt32 verifyV = 0;
             // The sum runs over everything before the trailer, starting at 0. This matches how ARM
             // images are built, with an offset of 0.
@@ -631,19 +631,19 @@ namespace stream
         private bool compare_DSP_verify_info()
         {            
             //check first 4bytes should be bin file start address
-            UInt32 flash_start_addr = (UInt32)(((int)image_verify_buffer[0] | (int)image_verify_buffer[1] << 8 | (int)image_verify_buffer[2] << 16 | (int)image_verify_buffer[3] << 24));
+            UInt32 flash_start_addr = (UInt32)(image_verify_buffer[0] | image_verify_buffer[1] << 8 | image_verify_buffer[2] << 16 | image_verify_buffer[3] << 24);
             if (flash_start_addr != MemoryOffsetOfBin)
             {
                 throw new System.Exception("Flash burning start address verification failed, check the bin file");
             }
             //check 8 to 11 bytes is fixed bytes.
-            UInt32 system_magic = (UInt32)(((int)image_verify_buffer[8] | (int)image_verify_buffer[9] << 8 | (int)image_verify_buffer[10] << 16 | (int)image_verify_buffer[11] << 24));
-            if ((UInt32)0xD00DFEED != system_magic)
+            UInt32 system_magic = (UInt32)(image_verify_buffer[8] | image_verify_buffer[9] << 8 | image_verify_buffer[10] << 16 | image_verify_buffer[11] << 24);
+            if (0xD00DFEED != system_magic)
             {
                 throw new System.Exception("Error checking fixed bytes, please check the upgrade file");
             }
             //check 16 to 19bytes is the bin file verification bytes.
-            UInt32 success_verify = (UInt32)(((int)image_verify_buffer[0x10] | (int)image_verify_buffer[0x11] << 8 | (int)image_verify_buffer[0x12] << 16 | (int)image_verify_buffer[0x13] << 24));
+            UInt32 success_verify = (UInt32)(image_verify_buffer[0x10] | image_verify_buffer[0x11] << 8 | image_verify_buffer[0x12] << 16 | image_verify_buffer[0x13] << 24);
             UInt32 verifyV = 0;
             // The sum starts at offset 0 of the file as read, so the image must hold exactly the
             // words that were summed when it was built.
