@@ -112,11 +112,11 @@ namespace Hybrid
             UART_UpgradeWindow = (MainWindow)this.Owner;
         }
         //crc16
-        public ushort CRC16(ushort BraekPoint, byte[] buffer, uint length)
+        public ushort CRC16(ushort seed, byte[] buffer, uint length)
         {
             // Table-driven CRC that handles each byte as two 4-bit lookups, so each table has 16
             // entries. Callers seed it with 0xFFFF and store the result low byte first.
-            ushort m_CRC = BraekPoint;
+            ushort m_CRC = seed;
             ushort key;
             for (int n = 0; n < length; n++)
             {

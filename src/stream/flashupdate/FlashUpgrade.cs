@@ -150,7 +150,7 @@ namespace stream.flashupdate
 
         uint connect_cnt = 0;
         double fu_100m_us = 1;
-        byte[] dateArray;
+        byte[] lcd_file_data;
         uint lenth;
         uint progress_value = 0;
 		int msg_byte_to_read;
@@ -187,9 +187,9 @@ namespace stream.flashupdate
         /**
          * CRC校验算法
          */
-        private ushort CRC16(ushort BraekPoint, byte[] buffer, UInt32 length)
+        private ushort CRC16(ushort seed, byte[] buffer, UInt32 length)
         {
-            ushort crc = BraekPoint;
+            ushort crc = seed;
             ushort c1;
             for (int i = 0; i < length; i++)
             {
@@ -335,7 +335,7 @@ namespace stream.flashupdate
             FlashUpdateWindow.showText.Text = FlashUpdateWindow.showText.Text + msg + "\n";
         }
 		/**
-         * Flash_update_function1()中的函数封装
+         * Lcd_update_function()中的函数封装
          * 报错信息等
         */
         void MessageBox_ErrorHint(string str) {
@@ -349,7 +349,7 @@ namespace stream.flashupdate
         /*
          * 彩屏升级
          */
-        void Flash_update_function1()
+        void Lcd_update_function()
         {
             if (!CDC_Port.IsOpen)
             {
@@ -461,8 +461,8 @@ namespace stream.flashupdate
                     return -1;
                 }
             }
-            dateArray = new byte[lenth];
-            fstreeam.Read(dateArray, 0, (int)lenth);
+            lcd_file_data = new byte[lenth];
+            fstreeam.Read(lcd_file_data, 0, (int)lenth);
             fstreeam.Close();
 
             Lcd_TX_msg1[0] = 0x06;
@@ -496,8 +496,8 @@ namespace stream.flashupdate
                 Lcd_TX_msg1[18] = (byte)file_id;
                 // The checksum is computed over the whole file with seed 0xFFFF and sent high byte
                 // first in bytes 19 and 20.
-                Lcd_TX_msg1[19] = (byte)(CRC16(0xFFFF, dateArray, lenth) >> 8);
-                Lcd_TX_msg1[20] = (byte)(CRC16(0xFFFF, dateArray, lenth) & 0xff);
+                Lcd_TX_msg1[19] = (byte)(CRC16(0xFFFF, lcd_file_data, lenth) >> 8);
+                Lcd_TX_msg1[20] = (byte)(CRC16(0xFFFF, lcd_file_data, lenth) & 0xff);
                 // The length goes out high byte first. A 153600-byte file is 0x00025800, giving
                 // 0x00, 0x02, 0x58, 0x00 in bytes 21 to 24.
                 Lcd_TX_msg1[21] = (byte)((lenth >> 24) & 0xff);
@@ -519,8 +519,8 @@ namespace stream.flashupdate
                 Lcd_TX_msg1[16] = 0x00;
                 Lcd_TX_msg1[17] = 0x00;
 				Lcd_TX_msg1[18] = (byte)file_id;
-				Lcd_TX_msg1[19] = (byte)(CRC16(0xFFFF, dateArray, lenth) >> 8);
-				Lcd_TX_msg1[20] = (byte)(CRC16(0xFFFF, dateArray, lenth) & 0xff);
+				Lcd_TX_msg1[19] = (byte)(CRC16(0xFFFF, lcd_file_data, lenth) >> 8);
+				Lcd_TX_msg1[20] = (byte)(CRC16(0xFFFF, lcd_file_data, lenth) & 0xff);
 				Lcd_TX_msg1[21] = (byte)((lenth >> 24) & 0xff);
                 Lcd_TX_msg1[22] = (byte)((lenth>>16)&0xff);
                 Lcd_TX_msg1[23] = (byte)((lenth >> 8) & 0xff);
@@ -542,17 +542,17 @@ namespace stream.flashupdate
             // byte 2 set to 16.
             for (int i = 0; i < 52; i++)
             {
-                if (bufferoffset < dateArray.Length)
+                if (bufferoffset < lcd_file_data.Length)
                 {
-                    Lcd_TX_msg1[8 + i] = dateArray[bufferoffset++];
+                    Lcd_TX_msg1[8 + i] = lcd_file_data[bufferoffset++];
                 }
                 else
                 {
                     // Byte 2 is the count of payload bytes from index 8. It is 52 for full chunks
                     // and the remainder for the last one.
-                    if ((dateArray.Length % 52) != 0)
+                    if ((lcd_file_data.Length % 52) != 0)
                     {
-                        Lcd_TX_msg1[2] = (byte)(dateArray.Length % 52);
+                        Lcd_TX_msg1[2] = (byte)(lcd_file_data.Length % 52);
                         return 1;
                     }
                     else
@@ -882,7 +882,7 @@ namespace stream.flashupdate
 				
                     do {
     				    timer_cnt++;
-                        Flash_update_function1();
+                        Lcd_update_function();
                     }
                     while(is_loop);
     			}
@@ -1182,7 +1182,7 @@ namespace stream.flashupdate
             if (update_type == "Lcd")
             {
                 // Integer percent of bytes sent. A zero-length file makes this divide by zero.
-                progress_value = (uint)((bufferoffset * 100) / dateArray.Length);
+                progress_value = (uint)((bufferoffset * 100) / lcd_file_data.Length);
             }
             else
             {
@@ -1312,13 +1312,13 @@ namespace stream.flashupdate
                 // The boot image goes at offset 0 and the app at offset 53248. The array starts
                 // zero-filled, so any gap between the end of the boot image and 53248 stays zero.
                 // The largest result is 53248 + 208896 = 262144 bytes.
-                int tb = 53248, ta = 208896, ba;
+                int app_offset = 53248, app_max_len = 208896, cat_len;
 
                 FileStream fsb = new System.IO.FileStream(@".\bin\hybrid_boot.bin", System.IO.FileMode.Open);
                 BinaryReader brb = new BinaryReader(fsb);
                 int len_fsb = (int)fsb.Length;
 
-                if (len_fsb > tb) 
+                if (len_fsb > app_offset) 
                 {
                     fsb.Close();
                     throw new Exception("BootLoader File too large!");
@@ -1330,7 +1330,7 @@ namespace stream.flashupdate
                 FileStream fsa = new System.IO.FileStream(@".\bin\hybrid_app.bin", System.IO.FileMode.Open);
                 BinaryReader bra = new BinaryReader(fsa);
                 int len_fsa = (int)fsa.Length;
-                if (len_fsa > ta)
+                if (len_fsa > app_max_len)
                 {
                     fsa.Close();
                     throw new Exception("Hybrid App File too large!");
@@ -1342,8 +1342,8 @@ namespace stream.flashupdate
 
                 // The output size is the app offset plus the app length. A 20000-byte boot and a
                 // 100000-byte app give 153248 bytes.
-                ba = tb + len_fsa;
-                byte[] cat = new byte[ba];
+                cat_len = app_offset + len_fsa;
+                byte[] cat = new byte[cat_len];
 
                 for (int i = 0; i < len_fsb  ; i++)
                 {
@@ -1352,17 +1352,17 @@ namespace stream.flashupdate
                 
                 for (int i = 0; i < len_fsa; i++)
                 {
-                    cat[i+ tb] = app[i];
+                    cat[i+ app_offset] = app[i];
                 }
                 // The suffix is appended to the full app path, so "x.axf" becomes
                 // "x.axf_cat_to.bin". FileMode.Create overwrites an existing file.
                 FileStream fw = new System.IO.FileStream(HybridAppFilePath + "_cat_to.bin", System.IO.FileMode.Create);
-                BinaryWriter fsc = new BinaryWriter(fw);
-                for (int i = 0; i < ba; i++)
+                BinaryWriter cat_writer = new BinaryWriter(fw);
+                for (int i = 0; i < cat_len; i++)
                 {
-                    fsc.Write(cat[i]);
+                    cat_writer.Write(cat[i]);
                 }
-                fsc.Close();
+                cat_writer.Close();
                 FlashUpdateWindow.catFileResult.Text = "Done!  " + DateTime.Now.ToString();
             }
             catch (Exception e)
