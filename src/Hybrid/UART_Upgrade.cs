@@ -80,7 +80,7 @@ namespace Hybrid
         private uint TIME_OUT = 126;
         public readonly byte[] msg_tx = new byte[70];
         public readonly byte[] msg_rx = new byte[70];
-        private byte[] file_data_temp_buffer = new byte[48];
+        private byte[] file_data_temp_buffer = new byte[UpgradeVar.Write_data_len];
         public MainWindow UART_UpgradeWindow = null;
         public FileProcess File_Process = null;
         //委托

@@ -916,7 +916,7 @@ namespace stream.flashupdate
             {
                 case START_FLASH_UPDATE:
 
-                    Msg_Packed(FlashUpdateWindow.COMMAND_CLASS, (byte)ElfFile.IAP_Target);
+                    Msg_Packed(FlashUpdateWindow.COMMAND_CLASS, ElfFile.IAP_Target);
 
                     CDC_Port.Write(msg_tx, 0, MSG_LEN);
                     FlashUpdateStatus = WAIT_FOR_ARM_RESPONSE;
@@ -964,10 +964,10 @@ namespace stream.flashupdate
                 case SEND_FLASH_UPDATE_COMMAND:
                     FlashUpdateStatus = RECEIVED_RESPONSE_FROM_ARM;
                     Msg_Packed(FlashUpdateWindow.ARM_FU_APPLICATION, SendFlashUpdateCommand);
-                    msg_tx[4] = (byte)((byte)ElfFile.IAP_Target & 0xFF);
-                    msg_tx[5] = (byte)((byte)ElfFile.IAP_Target >> 8 & 0xFF);
-                    msg_tx[6] = (byte)((byte)ElfFile.IAP_Target >> 16 & 0xFF);
-                    msg_tx[7] = (byte)((byte)ElfFile.IAP_Target >> 24 & 0xFF);
+                    msg_tx[4] = (byte)(ElfFile.IAP_Target & 0xFF);
+                    msg_tx[5] = (byte)(ElfFile.IAP_Target >> 8 & 0xFF);
+                    msg_tx[6] = (byte)(ElfFile.IAP_Target >> 16 & 0xFF);
+                    msg_tx[7] = (byte)(ElfFile.IAP_Target >> 24 & 0xFF);
                     CDC_Port.Write(msg_tx, 0, MSG_LEN);
 
 
@@ -1324,7 +1324,7 @@ namespace stream.flashupdate
                     throw new Exception("BootLoader File too large!");
                 }
                 byte[] boot = new byte[len_fsb];
-                brb.Read(boot, 0, (int)fsb.Length);
+                brb.Read(boot, 0, len_fsb);
                 fsb.Close();
 
                 FileStream fsa = new System.IO.FileStream(@".\bin\hybrid_app.bin", System.IO.FileMode.Open);
