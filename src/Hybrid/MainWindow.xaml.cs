@@ -366,9 +366,9 @@ namespace Hybrid
         /// </summary>
         public static void Swap<T>(ref T x, ref T y)
         {
-            T something = x;
+            T temp = x;
             x = y;
-            y = something;
+            y = temp;
         }
         /// <summary>
         /// len must be even, and offset plus len must not exceed src.Length. Otherwise offset+i+1
@@ -427,10 +427,9 @@ namespace Hybrid
                     // not.
                     if (FlashUpdate.CDC_Port != null && FlashUpdate.CDC_Port.IsOpen)
                     {
-                        // Byte 0 holds 5, the same value as COMMAND_CLASS, and 0xd1 selects the
-                        // read (0xd2 selects the write). Only the first 10 bytes of the buffer are
-                        // sent.
-                        msg_tx[0] = 5;
+                        // Byte 0 holds COMMAND_CLASS, and 0xd1 selects the read (0xd2 selects the
+                        // write). Only the first 10 bytes of the buffer are sent.
+                        msg_tx[0] = COMMAND_CLASS;
                         msg_tx[1] = 0xd1;
                         FlashUpdate.CDC_Port.Write(msg_tx, 0, 10);
                         FlashUpdate.CDC_Port.ReadTimeout = 1000;
@@ -487,9 +486,7 @@ namespace Hybrid
                             // the USB path.
                             if (UARTUpdate.msg_rx[0x01] == 0x03)
                             {
-                                string contantText = BytesToString(UARTUpdate.msg_rx, 3, 12);
-
-                                SN_TextBlock.Text = contantText;
+                                SN_TextBlock.Text = BytesToString(UARTUpdate.msg_rx, 3, 12);
                                 MessageBox.Show("Read SN scuessfully");
 
                             }
@@ -559,7 +556,7 @@ namespace Hybrid
 
                     if (FlashUpdate.CDC_Port != null && FlashUpdate.CDC_Port.IsOpen)
                     {
-                        msg_tx[0] = 5;
+                        msg_tx[0] = COMMAND_CLASS;
                         msg_tx[1] = 0xd2;
                         byte[] ByteArray = Encoding.ASCII.GetBytes(SN_TextBlock.Text);
 
@@ -605,8 +602,7 @@ namespace Hybrid
                                 MessageBox.Show("Failed to open the serial port");
                             }
                         }
-                        string SN_str = SN_TextBlock.Text;
-                        byte[] sn_bytes = Encoding.ASCII.GetBytes(SN_str);
+                        byte[] sn_bytes = Encoding.ASCII.GetBytes(SN_TextBlock.Text);
                         UARTUpdate.Modbus_Setting_write(0x1234, sn_bytes, 12);
 
                         // The header reads: slave 1, function 0x10, start 0x1234, 6 registers, 12
